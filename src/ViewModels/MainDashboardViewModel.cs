@@ -969,8 +969,8 @@ namespace GarteRo.ViewModels
                     UptimeDisplay = "00:00:00";
                 }
 
-                // 1. ค้นหาหมายเลข Process ของ MTA Server ปัจจุบัน (mta-server.exe)
-                var processes = Process.GetProcessesByName("mta-server");
+                // 1. Find the MTA Server process that StartServer launched (MTA Server.exe)
+                var processes = Process.GetProcessesByName("MTA Server");
                 // When no matching process is found, the readings drop to zero but the uptime
                 // above still counts while IsServerRunning is true.
                 if (processes.Length == 0)
@@ -1117,14 +1117,14 @@ namespace GarteRo.ViewModels
 
         public void KickPlayer(int playerId)
         {
-            var player = Players.FirstOrDefault(p => p.Id == playerId);
+            var player = PlayersViewModel.Players.FirstOrDefault(p => p.Id == playerId);
             if (player != null)
             {
                 try
                 {
                     // Removal runs on the UI thread, but the log line below is added on the
                     // calling thread; that collection has cross-thread synchronization enabled.
-                    System.Windows.Application.Current.Dispatcher.Invoke(() => Players.Remove(player));
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => PlayersViewModel.Players.Remove(player));
                 }
                 catch { }
                 ConsoleLines.Add($"Kicked player {player.Name} (Id: {playerId})");
@@ -1133,12 +1133,12 @@ namespace GarteRo.ViewModels
 
         public void BanPlayer(int playerId)
         {
-            var player = Players.FirstOrDefault(p => p.Id == playerId);
+            var player = PlayersViewModel.Players.FirstOrDefault(p => p.Id == playerId);
             if (player != null)
             {
                 try
                 {
-                    System.Windows.Application.Current.Dispatcher.Invoke(() => Players.Remove(player));
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => PlayersViewModel.Players.Remove(player));
                 }
                 catch { }
                 ConsoleLines.Add($"Banned player {player.Name} (Id: {playerId})");

@@ -1,4 +1,3 @@
-using GarteRo.Interfaces;
 using System.Windows.Controls;
 using GarteRo.Services;
 using System.Windows;

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using GarteRo.ViewModels;
 
 namespace GarteRo.Views;
@@ -66,6 +67,21 @@ public partial class MainDashboardWindow : Window
         {
             consoleListBox.ScrollIntoView(consoleListBox.Items[consoleListBox.Items.Count - 1]);
         }
+    }
+
+    /// <summary>
+    /// Depth-first search of the visual tree; returns the first element of type T, or null.
+    /// </summary>
+    private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T match) return match;
+            var descendant = FindVisualChild<T>(child);
+            if (descendant != null) return descendant;
+        }
+        return null;
     }
 
     // Title Bar Events

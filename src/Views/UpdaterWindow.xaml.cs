@@ -41,12 +41,11 @@ namespace GarteRo.Views
                 // shown.
                 Environment.Exit(0);
             }
-            else
+            else if (DataContext is ViewModels.UpdaterViewModel vm)
             {
-                // DialogResult can only be set when this window was opened with ShowDialog;
-                // otherwise WPF throws.
-                this.DialogResult = true;
-                this.Close();
+                // The launcher check ends in ShowDashboard, which opens the dashboard and closes
+                // this window.
+                await vm.InitializeLauncherAsync();
             }
         }
     }
