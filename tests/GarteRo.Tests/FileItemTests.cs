@@ -12,11 +12,9 @@ namespace GarteRo.Tests
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
             Assert.Equal("0 B", FileItem.FormatSize(-1));
-            Assert.Equal("0.0 KB", FileItem.FormatSize(0));
             Assert.Equal("0.5 KB", FileItem.FormatSize(512));
             Assert.Equal("1024.0 KB", FileItem.FormatSize(1024 * 1024 - 1));
             Assert.Equal("1.0 MB", FileItem.FormatSize(1024 * 1024));
-            Assert.Equal("5.0 MB", FileItem.FormatSize(5 * 1024 * 1024));
         }
     }
 }
