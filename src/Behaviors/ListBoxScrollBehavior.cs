@@ -92,8 +92,19 @@ namespace GarteRo.Behaviors
                 info.ItemsSourceDescriptor.AddValueChanged(listBox, handler);
             }
 
-            // Detach automatically when the control is unloaded
-            info.UnloadedHandler = (s, e) => Detach(listBox);
+            // Detach automatically when the control is unloaded, and attach again when it is
+            // loaded while the property is still true, since the value itself does not change
+            info.UnloadedHandler = (s, e) =>
+            {
+                Detach(listBox);
+                RoutedEventHandler? reload = null;
+                reload = (s2, e2) =>
+                {
+                    listBox.Loaded -= reload;
+                    if (GetAutoScrollToEnd(listBox)) Attach(listBox);
+                };
+                listBox.Loaded += reload;
+            };
             listBox.Unloaded += info.UnloadedHandler;
 
             // Initialize hook to current ItemsSource if it's already set

@@ -58,6 +58,12 @@ namespace GarteRo.Helpers
         private static readonly object _consoleLock = new object();
 
         /// <summary>
+        /// The last non-blank line returned, by which the row mark is found again once the
+        /// buffer scrolls.
+        /// </summary>
+        private static string _lastLineRead = string.Empty;
+
+        /// <summary>
         /// Reads the newly printed lines from the MTA:SA console screen buffer seamlessly.
         /// </summary>
         public static string ReadNewConsoleLines(uint processId, ref int lastReadRow)
@@ -79,9 +85,19 @@ namespace GarteRo.Helpers
                 {
                     short currentRow = bufferInfo.dwCursorPosition.Y;
 
-                    // Reads the cursor row too even though it may still be half written, then
-                    // skips it next time.
-                    for (int row = lastReadRow; row <= currentRow; row++)
+                    // Once the buffer is full the cursor stays on its last row and the text
+                    // scrolls up under the mark, so the mark moves to the row after the last line
+                    // read; when that line has scrolled out, every row is new.
+                    if (currentRow == bufferInfo.dwSize.Y - 1 && _lastLineRead.Length > 0)
+                    {
+                        int anchor = currentRow - 1;
+                        while (anchor >= 0 && ReadRowText(hOut, bufferInfo.dwSize.X, anchor) != _lastLineRead) anchor--;
+                        lastReadRow = anchor + 1;
+                    }
+
+                    // The cursor row is still being written, so it is read once the cursor has
+                    // moved past it.
+                    for (int row = lastReadRow; row < currentRow; row++)
                     {
                         var textBuffer = new StringBuilder((int)bufferInfo.dwSize.X);
                         var readCoord = new COORD { X = 0, Y = (short)row };
@@ -92,8 +108,9 @@ namespace GarteRo.Helpers
                             for (int i = 0; i < textBuffer.Length; i++)
                             {
                                 char c = textBuffer[i];
-                                // Filter out null bytes and control characters
-                                if (c != '\0' && !char.IsControl(c) && c < 8192 /* Filter extreme unicode box-drawing chars if MTA injects them */)
+                                // Filter out null bytes, control characters and the box-drawing and
+                                // block characters (U+2500 to U+259F) that MTA may inject
+                                if (c != '\0' && !char.IsControl(c) && (c < '\u2500' || c > '\u259F'))
                                 {
                                     cleanLine.Append(c);
                                 }
@@ -101,18 +118,19 @@ namespace GarteRo.Helpers
 
                             string line = cleanLine.ToString().TrimEnd();
                             
-                            // Blank rows above the cursor stay as empty lines so spacing is kept;
-                            // a blank cursor row is dropped.
+                            // Every row read lies above the cursor, so blank rows stay as empty
+                            // lines and spacing is kept.
                             if (!string.IsNullOrEmpty(line) || row < currentRow) 
                             {
                                 newLines.AppendLine(line);
+                                if (line.Length > 0) _lastLineRead = line;
                             }
                         }
                     }
 
-                    // If the buffer scrolled or was cleared so the cursor moved up, rows can be
-                    // skipped or nothing is read until it passes this mark.
-                    lastReadRow = currentRow + 1; // Mark next line to read
+                    // If the buffer was cleared so the cursor moved up, nothing is read until it
+                    // passes this mark again.
+                    lastReadRow = currentRow; // Mark next line to read
                 }
 
                 FreeConsole();
@@ -132,12 +150,23 @@ namespace GarteRo.Helpers
             foreach (char c in input)
             {
                 // Uses the same filter as ReadNewConsoleLines so both paths yield the same text.
-                if (c != '\0' && !char.IsControl(c) && c < 8192)
+                if (c != '\0' && !char.IsControl(c) && (c < '\u2500' || c > '\u259F'))
                 {
                     sb.Append(c);
                 }
             }
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// One row of the attached console, filtered and trimmed as ReadNewConsoleLines does.
+        /// </summary>
+        private static string ReadRowText(IntPtr hOut, short width, int row)
+        {
+            var textBuffer = new StringBuilder(width);
+            if (!ReadConsoleOutputCharacter(hOut, textBuffer, (uint)width, new COORD { X = 0, Y = (short)row }, out _))
+                return string.Empty;
+            return CleanString(textBuffer.ToString()).TrimEnd();
         }
 
         /// <summary>

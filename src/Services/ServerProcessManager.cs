@@ -29,9 +29,10 @@ namespace GarteRo.Services
 
             lock (_sync)
             {
-                // An exited process left in the field is simply replaced, so a restart after a
-                // crash needs no stop call first.
+                // An exited process left in the field is released and replaced, so a restart after
+                // a crash needs no stop call first.
                 if (_process != null && !_process.HasExited) throw new InvalidOperationException("Server is already running.");
+                _process?.Dispose();
 
                 var psi = new ProcessStartInfo
                 {
@@ -49,11 +50,20 @@ namespace GarteRo.Services
                 _process = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 _process.OutputDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) OnConsoleLogProduced?.Invoke(e.Data); };
                 _process.ErrorDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) OnConsoleLogProduced?.Invoke(e.Data); };
-                // Reads _process when the event fires, so if the field was already cleared the
-                // message shows an empty code.
-                _process.Exited += (s, e) => OnConsoleLogProduced?.Invoke($"Process exited with code {_process?.ExitCode}");
+                // Reads the exited process itself, not the field, which may already hold a newer one.
+                _process.Exited += (s, e) => OnConsoleLogProduced?.Invoke($"Process exited with code {(s as Process)?.ExitCode}");
 
-                if (!_process.Start()) throw new InvalidOperationException("Failed to start mta-server process.");
+                try
+                {
+                    if (!_process.Start()) throw new InvalidOperationException("Failed to start mta-server process.");
+                }
+                catch
+                {
+                    // An unstarted process would make IsRunning and the next start throw.
+                    _process.Dispose();
+                    _process = null;
+                    throw;
+                }
 
                 // Async reads begin only after Start; the Data handlers above drop empty lines,
                 // including the null that marks end of stream.
@@ -112,12 +122,12 @@ namespace GarteRo.Services
             }
             finally
             {
-                // Disposes whatever is current, not the snapshot, so a process started during the
-                // wait would be the one cleared.
+                // Disposes the snapshot and clears the field only while it still holds it, so a
+                // process started during the wait stays tracked.
                 lock (_sync)
                 {
-                    try { _process?.Dispose(); } catch { }
-                    _process = null;
+                    try { p.Dispose(); } catch { }
+                    if (_process == p) _process = null;
                 }
             }
         }

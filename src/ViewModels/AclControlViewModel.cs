@@ -26,6 +26,9 @@ namespace GarteRo.ViewModels
         private ObservableCollection<AclGroupViewModel> _aclGroups = new();
         private string _installationPath = string.Empty;
         private XDocument? _doc;
+        // Set when acl.xml exists but could not be read, so that no save replaces it with the
+        // empty list shown.
+        private bool _loadFailed;
         private AclGroupViewModel? _selectedGroup;
         private AclMemberViewModel? _selectedMember;
 
@@ -175,6 +178,7 @@ namespace GarteRo.ViewModels
                 if (string.IsNullOrEmpty(_installationPath))
                     return;
 
+                _loadFailed = false;
                 string filePath = System.IO.Path.Combine(ServerRootPath, "mods", "deathmatch", "acl.xml");
                 if (!File.Exists(filePath))
                 {
@@ -189,11 +193,13 @@ namespace GarteRo.ViewModels
                     try
                     {
                         // Any XmlException, or any other load error caught by the outer handler,
-                        // leaves the UI showing an empty group list rather than an error message.
+                        // is shown and leaves an empty group list that is never saved.
                         _doc = XDocument.Load(filePath);
                     }
-                    catch (XmlException)
+                    catch (XmlException ex)
                     {
+                        _loadFailed = true;
+                        System.Windows.MessageBox.Show($"Failed to load acl.xml: {ex.Message}\nThe file is left unchanged.", "ACL", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                         Application.Current.Dispatcher.Invoke(() => AclGroups.Clear());
                         return;
                     }
@@ -264,8 +270,10 @@ namespace GarteRo.ViewModels
                 if (_aclGroups.Count > 0)
                     SelectedGroup = _aclGroups[0];
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _loadFailed = true;
+                System.Windows.MessageBox.Show($"Failed to load acl.xml: {ex.Message}\nThe file is left unchanged.", "ACL", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 Application.Current.Dispatcher.Invoke(() => AclGroups.Clear());
             }
         }
@@ -277,7 +285,7 @@ namespace GarteRo.ViewModels
         {
             try
             {
-                if (_doc == null || string.IsNullOrEmpty(_installationPath))
+                if (_doc == null || _loadFailed || string.IsNullOrEmpty(_installationPath))
                     return;
 
                 string filePath = System.IO.Path.Combine(ServerRootPath, "mods", "deathmatch", "acl.xml");
@@ -290,7 +298,7 @@ namespace GarteRo.ViewModels
 
                 // The file is rebuilt from _aclGroups rather than from _doc. Top-level elements
                 // other than group and acl, and any acl block whose group has no rights, are not
-                // carried over into the new file.
+                // carried over into the new file; acl blocks named after no group are.
                 var newAclRoot = new XElement(_doc.Root?.Name ?? "acl");
 
                 // Add all groups with their members and matching <acl> blocks
@@ -324,6 +332,14 @@ namespace GarteRo.ViewModels
                     }
                 }
 
+                // Groups usually reference acl blocks by other names (Everyone uses Default), so
+                // those blocks are copied over as they stand.
+                foreach (var aclEl in _doc.Root?.Elements("acl") ?? Enumerable.Empty<XElement>())
+                {
+                    if (!_aclGroups.Any(g => g.Name == aclEl.Attribute("name")?.Value))
+                        newAclRoot.Add(new XElement(aclEl));
+                }
+
                 // Swapping the root keeps the XDocument's declaration and any nodes outside the
                 // root element, while every group, member and acl block inside it is replaced by
                 // what the view models hold. The old root's subtree is discarded wholesale.
@@ -354,8 +370,9 @@ namespace GarteRo.ViewModels
                     // swallow any logging issues
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show($"Failed to save acl.xml: {ex.Message}", "ACL", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
 
@@ -621,6 +638,7 @@ namespace GarteRo.ViewModels
             if (_doc?.Root == null)
                 _doc = new XDocument(root);
             var gvm = new AclGroupViewModel(name, groupEl, this);
+            gvm.Members.Add(new AclMemberViewModel(name, groupEl.Element("acl")!, gvm));
             // The group starts in edit mode so the user can rename it right away. No save happens
             // until that edit is committed.
             gvm.IsEditing = true;
@@ -632,8 +650,8 @@ namespace GarteRo.ViewModels
         private void DeleteGroup()
         {
             if (SelectedGroup == null) return;
-            // Only the group element is removed here. Its top-level acl block remains in _doc but
-            // is dropped by the rebuild during save.
+            // Only the group element is removed here. Its top-level acl block remains in _doc and
+            // is kept by the save like any acl block that no group is named after.
             SelectedGroup.OriginalElement?.Remove();
             _ = Application.Current.Dispatcher.Invoke(() => _aclGroups.Remove(SelectedGroup));
             SelectedGroup = null;

@@ -128,6 +128,9 @@ namespace GarteRo.ViewModels
                     throw new FileNotFoundException($"Server executable not found. Expected in: {Path.Combine(baseDir, "GarteRo", "Server")}", serverPath);
 
                 string workingDir = Path.GetDirectoryName(serverPath) ?? Path.Combine(baseDir, "GarteRo", "Server");
+                // A server that exited on its own is still held here; it is released before the
+                // field is replaced.
+                try { _serverProcess?.Dispose(); } catch { }
                 _serverProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
@@ -239,14 +242,15 @@ namespace GarteRo.ViewModels
                     ConsoleLines.Add($"[WARNING] Failed to send shutdown command: {ex.Message}");
                 }
 
-                // Wait for the server process to exit naturally
-                if (!_serverProcess.WaitForExit(5000))
+                // Wait for the server process to exit naturally; the waits run off the UI thread so
+                // the window stays responsive.
+                if (!await Task.Run(() => _serverProcess.WaitForExit(5000)))
                 {
                     ConsoleLines.Add("[SYS] Graceful shutdown timeout. Forcing process termination...");
                     try
                     {
                         _serverProcess.Kill(entireProcessTree: true);
-                        _serverProcess.WaitForExit(2000);
+                        await Task.Run(() => _serverProcess.WaitForExit(2000));
                     }
                     catch (Exception ex)
                     {

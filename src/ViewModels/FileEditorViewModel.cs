@@ -135,6 +135,9 @@ namespace GarteRo.ViewModels
                     // A missing file opens as empty content and stays marked modified, so closing
                     // asks to save it.
                     FileContent = string.Empty;
+                    // Set here too, since the setter changes nothing when the content was already
+                    // empty.
+                    IsModified = true;
                     return;
                 }
 
@@ -171,7 +174,8 @@ namespace GarteRo.ViewModels
                 // untouched; for "server.conf" that is "server.conf.tmp".
                 string tempFile = filePath + ".tmp";
 
-                await File.WriteAllTextAsync(tempFile, FileContent ?? string.Empty, Encoding.UTF8);
+                string savedContent = FileContent ?? string.Empty;
+                await File.WriteAllTextAsync(tempFile, savedContent, Encoding.UTF8);
 
                 try
                 {
@@ -199,8 +203,9 @@ namespace GarteRo.ViewModels
                 }
 
                 // Reached only when no exception escaped, so a cleared IsModified means the save
-                // succeeded; SaveFileAsync relies on this.
-                IsModified = false;
+                // succeeded; SaveFileAsync relies on this. Edits typed during the write are not in
+                // the file and keep the flag.
+                IsModified = FileContent != savedContent;
                 StatusMessage = $"Saved at {DateTime.Now:HH:mm:ss}";
             }
             catch (UnauthorizedAccessException)
@@ -238,6 +243,7 @@ namespace GarteRo.ViewModels
                     // Not awaited: this method returns at once, and closing happens only through
                     // SaveFileAsync after a successful save.
                     _ = SaveFileAsync();
+                    return;
                 }
                 else if (result == MessageBoxResult.Cancel)
                 {
@@ -245,8 +251,7 @@ namespace GarteRo.ViewModels
                 }
             }
 
-            // Also reached after choosing Yes, so the close is requested before the
-            // fire-and-forget save finishes; choosing No discards the changes.
+            // Reached with no changes or after choosing No, which discards the changes.
             CloseRequested?.Invoke(this, EventArgs.Empty);
         }
     }

@@ -661,12 +661,13 @@ namespace GarteRo.ViewModels
                     }
                     catch { /* Ignore monitor init panics if app crashes early */ }
 
+                    var process = _serverProcess;
                     _ = Task.Run(async () =>
                     {
-                        // The loop ends when the process exits or when StopServer sets the status
-                        // to "Offline"; the status string is the stop signal shared with
-                        // StopServer.
-                        while (_serverProcess != null && !_serverProcess.HasExited && ServerStatusText == "Running")
+                        // The loop ends when the process exits, when StopServer sets the status
+                        // to "Offline" and clears the field, or when a restart replaces the field
+                        // with another process, which gets a loop of its own.
+                        while (_serverProcess == process && !process.HasExited && ServerStatusText == "Running")
                         {
                             try
                             {
@@ -746,20 +747,27 @@ namespace GarteRo.ViewModels
                         }
 
                         // This runs whenever the loop ends, whether the process exited on its own
-                        // or after StopServer.
+                        // or after StopServer, but leaves a process started since then alone. A
+                        // process that exited on its own still holds the field, so the running
+                        // state, the buttons and the monitor are reset here as StopServer does.
                         System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                         {
+                            if (_serverProcess != process && _serverProcess != null) return;
                             ServerStatusText = "Offline";
                             CpuUsageDisplay = "0%";
                             MemoryUsageDisplay = "0 MB";
                             LogLines.Add($"[{DateTime.Now:HH:mm:ss}] [SYSTEM]: Server process terminated cleanly.");
+                            IsServerRunning = false;
+                            _startServerRelay?.RaiseCanExecuteChanged();
+                            _stopServerRelay?.RaiseCanExecuteChanged();
+                            ResetMonitoringDashboard();
                         });
                     });
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignored or handle with debug log
+                LogToConsole($"Failed to start the server: {ex.Message}");
             }
         }
 
@@ -959,9 +967,8 @@ namespace GarteRo.ViewModels
                         _serverStartTime = DateTime.Now;
                     }
                     TimeSpan uptime = DateTime.Now - _serverStartTime.Value;
-                    // The hh format wraps at 24 hours and leaves out days, so 25 hours of uptime
-                    // shows as 01:00:00.
-                    UptimeDisplay = uptime.ToString(@"hh\:mm\:ss");
+                    // Hours are counted in full, so 25 hours of uptime shows as 25:00:00.
+                    UptimeDisplay = $"{(int)uptime.TotalHours:00}:{uptime:mm\\:ss}";
                 }
                 else
                 {

@@ -76,8 +76,8 @@ namespace GarteRo.ViewModels
         {
             try
             {
-                // Reads from InstallationPath, while load and save use the AppData folder; the two
-                // can report different files.
+                // Reads from InstallationPath, while load and save use the config that
+                // ResolveAndLoadServerFiles found; the two differ when that config lies deeper.
                 var cfg = Path.Combine(InstallationPath, "mods", "deathmatch", "mtaserver.conf");
                 if (!File.Exists(cfg))
                 {
@@ -93,15 +93,18 @@ namespace GarteRo.ViewModels
                 var rcon = doc.Root?.Element("rcon_password")?.Value ?? doc.Root?.Element("rconpassword")?.Value ?? "(missing)";
                 (Application.Current)?.Dispatcher.BeginInvoke(new Action(() => { ConsoleLines.Add($"[VERIFY] Config -> port: {port}, max: {max}, rcon: {rcon}"); }));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                (Application.Current)?.Dispatcher.BeginInvoke(new Action(() => { ConsoleLines.Add("[VERIFY] Could not read config: " + ex.Message); }));
             }
         }
 
 
         private string GetServerConfigPath()
         {
-            // Use the application's resolved default server directory
+            // The config that ResolveAndLoadServerFiles found, so load and save use the file shown
+            if (IsConfigLoaded) return MtaConfigPath;
+            // Otherwise the application's resolved default server directory
             string baseDir = GetDefaultServerDirectory();
             return Path.Combine(baseDir, "mods", "deathmatch", "mtaserver.conf");
         }
@@ -123,11 +126,11 @@ namespace GarteRo.ViewModels
         public void LoadSettingsData()
         {
             string defaultDir = GetDefaultServerDirectory();
-            string configPath = GetServerConfigPath();
 
             // Setting this runs ResolveAndLoadServerFiles, which may call InitializeConfig and
-            // overwrite fields; the block below then reads the AppData file again and wins.
+            // overwrite fields; the block below then reads the config it found again and wins.
             ServerDirectoryPath = defaultDir;
+            string configPath = GetServerConfigPath();
 
             if (File.Exists(configPath))
             {
@@ -298,8 +301,8 @@ namespace GarteRo.ViewModels
                 {
                     MtaConfigPath = files[0];
                     IsConfigLoaded = true;
-                    // InitializeConfig is given the base folder, not files[0], so a config found
-                    // deeper is not what it reads.
+                    // InitializeConfig finds no config in the base folder and so falls back to
+                    // GetServerConfigPath, which is files[0] now that IsConfigLoaded is set.
                     try { InitializeConfig(ServerDirectoryPath); } catch { }
                 }
                 else
@@ -440,10 +443,12 @@ namespace GarteRo.ViewModels
 
                 if (!File.Exists(configPath))
                 {
-                    // The missing-file and error paths leave _httpPort as it was; only a read
-                    // resets it.
                     _serverPort = "22003";
                     _originalServerPort = _serverPort;
+                    _httpPort = "22005";
+                    _originalHttpPort = _httpPort;
+                    _targetServerIP = "auto";
+                    _targetServerName = "GarteRo Development Server";
                     _maxPlayers = "32";
                     _originalMaxPlayers = _maxPlayers;
                     _rconPassword = string.Empty;
@@ -468,11 +473,18 @@ namespace GarteRo.ViewModels
 
                 _rconPassword = doc.Root?.Element("rconpassword")?.Value ?? string.Empty;
                 _originalRconPassword = _rconPassword;
+
+                _targetServerIP = doc.Root?.Element("serverip")?.Value ?? "auto";
+                _targetServerName = doc.Root?.Element("servername")?.Value ?? "GarteRo Development Server";
             }
             catch (Exception)
             {
                 _serverPort = "22003";
                 _originalServerPort = _serverPort;
+                _httpPort = "22005";
+                _originalHttpPort = _httpPort;
+                _targetServerIP = "auto";
+                _targetServerName = "GarteRo Development Server";
                 _maxPlayers = "32";
                 _originalMaxPlayers = _maxPlayers;
                 _rconPassword = string.Empty;
@@ -483,17 +495,21 @@ namespace GarteRo.ViewModels
                 // Runs on success and on failure so the bindings always refresh and the form comes
                 // back clean.
                 RaisePropertyChanged(nameof(ServerPort));
+                RaisePropertyChanged(nameof(HttpPort));
                 RaisePropertyChanged(nameof(MaxPlayers));
                 RaisePropertyChanged(nameof(RconPassword));
+                RaisePropertyChanged(nameof(TargetServerIP));
+                RaisePropertyChanged(nameof(TargetServerName));
                 IsDirty = false;
             }
         }
 
         private void EvaluateModifiedState()
         {
-            // Only port, RCON password and max players count; edits to HTTP port, IP or name leave
-            // IsDirty false.
+            // Port, HTTP port, RCON password and max players count; IP and name have no snapshot,
+            // so edits to them leave IsDirty false.
             var changed = _serverPort != _originalServerPort ||
+                          _httpPort != _originalHttpPort ||
                           _rconPassword != _originalRconPassword ||
                           _maxPlayers != _originalMaxPlayers;
 
@@ -505,8 +521,8 @@ namespace GarteRo.ViewModels
             try
             {
                 SaveConfiguration();
-                // Runs only when SaveConfiguration returns normally, which includes after its own
-                // error box; a fault in a handler is ignored.
+                // Runs only when SaveConfiguration returns normally, which it does only after a
+                // successful write; a fault in a handler is ignored.
                 try { SaveRequested?.Invoke(); } catch { }
             }
             catch (Exception)
@@ -532,7 +548,7 @@ namespace GarteRo.ViewModels
 
         public void SaveConfiguration()
         {
-            // Always writes the AppData file, whatever InstallationPath points to.
+            // Writes the config the form loaded from; the AppData file when none was found.
             string configPath = GetServerConfigPath();
 
             try
@@ -592,14 +608,18 @@ namespace GarteRo.ViewModels
             catch (Exception ex)
             {
                 MessageBox.Show($"Failed to write configuration: {ex.Message}", "Configuration Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                // Passed on so that SaveSettings does not report the failed write as a save.
+                throw;
             }
         }
 
         private void ResetSettings()
         {
             // Reloads from the file and drops unsaved edits; IsDirty is cleared here as well as in
-            // InitializeConfig.
-            InitializeConfig(_installationPath);
+            // InitializeConfig. With no installation path the form came from LoadSettingsData, so
+            // that load runs again.
+            if (string.IsNullOrEmpty(_installationPath)) LoadSettingsData();
+            else InitializeConfig(_installationPath);
             IsDirty = false;
         }
 
@@ -710,9 +730,9 @@ namespace GarteRo.ViewModels
                     {
                         try
                         {
-                            // Splitting on quotes and whitespace breaks a path that contains
-                            // spaces, so File.Exists fails and the search moves on.
-                            var tokens = Regex.Split(cmdLine, "\\\"|\\s+").Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
+                            // A quoted argument is one token, so a path that contains spaces stays
+                            // whole; the quotes are trimmed below.
+                            var tokens = Regex.Matches(cmdLine, "\"[^\"]*\"|\\S+").Select(m => m.Value).Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
                             for (int i = 0; i < tokens.Length; i++)
                             {
                                 if (tokens[i].Equals("--config", StringComparison.OrdinalIgnoreCase) && i + 1 < tokens.Length)

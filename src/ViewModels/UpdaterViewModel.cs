@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -178,9 +179,12 @@ namespace GarteRo.ViewModels
                                         }
                                     }
 
-                                    StatusText = "Update downloaded. Please restart the launcher to apply the update.";
+                                    StatusText = "Update downloaded. Starting it...";
                                     ProgressValue = 100;
-                                    // Do not auto-apply; stop further processing until user restarts.
+                                    // The downloaded update takes over and this launcher exits, as
+                                    // after a git self-update; a restart of this one would not apply it.
+                                    Process.Start(new ProcessStartInfo(tmpUpdate) { UseShellExecute = true })?.Dispose();
+                                    Environment.Exit(0);
                                     return;
                                 }
                                 catch (Exception ex)
@@ -237,8 +241,13 @@ namespace GarteRo.ViewModels
                 var criticalList = (config?.CriticalFiles != null && config.CriticalFiles.Count > 0)
                     ? config.CriticalFiles
                     : new List<string> { "mtaserver.conf", "MTA Server.exe", "mta-server.exe", "libmysql.dll" };
+                // The server executable goes by either of these names, so one of them is enough.
+                var exeNames = new[] { "MTA Server.exe", "mta-server.exe" };
 
-                bool needsInstall = false;
+                // Reaching this point with a remote version means the quick check above found the
+                // executable or version file missing, or another version, so the pack is installed
+                // even when every critical file is present.
+                bool needsInstall = !string.IsNullOrWhiteSpace(config?.DisplayVersionText) && !string.IsNullOrWhiteSpace(config?.ServerPackUrl);
                 int idx = 0;
                 foreach (var componentDisplayName in criticalList)
                 {
@@ -246,7 +255,8 @@ namespace GarteRo.ViewModels
                     string modsPath = Path.Combine(mods, componentDisplayName);
                     string serverPath = Path.Combine(serverRoot, componentDisplayName);
 
-                    if (!File.Exists(modsPath) && !File.Exists(serverPath))
+                    if (!File.Exists(modsPath) && !File.Exists(serverPath)
+                        && !(exeNames.Contains(componentDisplayName) && exeNames.Any(name => File.Exists(Path.Combine(serverRoot, name)))))
                     {
                         needsInstall = true;
                     }
@@ -282,7 +292,7 @@ namespace GarteRo.ViewModels
 
                     try
                     {
-                        using (var resp = await _httpClient.GetAsync(packUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+                        using (var resp = (await _httpClient.GetAsync(packUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false)).EnsureSuccessStatusCode())
                         using (var src = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         using (var dst = new FileStream(tempZipPath, FileMode.Create, FileAccess.Write, FileShare.None))
                         {

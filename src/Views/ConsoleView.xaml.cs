@@ -7,19 +7,22 @@ namespace GarteRo.Views;
 
 public partial class ConsoleView : UserControl
 {
+    // The collection subscribed at Loaded, so Unloaded can let go of it.
+    private System.Collections.ObjectModel.ObservableCollection<string>? _consoleLines;
+
     public ConsoleView()
     {
         InitializeComponent();
     }
 
     /// <summary>
-    /// The handlers are attached to the DataContext present at Loaded. A DataContext assigned later
-    /// is not followed.
+    /// The handlers are attached to the DataContext present at Loaded and removed at Unloaded. A
+    /// DataContext assigned later is not followed.
     /// </summary>
     private void ConsoleView_Loaded(object sender, RoutedEventArgs e)
     {
         // Автоскролл при добавлении новых строк
-        var consoleLines = (DataContext as MainDashboardViewModel)?.ConsoleLines;
+        var consoleLines = _consoleLines = (DataContext as MainDashboardViewModel)?.ConsoleLines;
         if (consoleLines != null)
         {
             consoleLines.CollectionChanged += ConsoleLines_CollectionChanged;
@@ -29,6 +32,18 @@ public partial class ConsoleView : UserControl
         if (this.FindName("CommandTextBox") is TextBox cmdTextBox)
         {
             cmdTextBox.KeyDown += CommandTextBox_KeyDown;
+        }
+    }
+
+    private void ConsoleView_Unloaded(object sender, RoutedEventArgs e)
+    {
+        if (_consoleLines != null)
+        {
+            _consoleLines.CollectionChanged -= ConsoleLines_CollectionChanged;
+        }
+        if (this.FindName("CommandTextBox") is TextBox cmdTextBox)
+        {
+            cmdTextBox.KeyDown -= CommandTextBox_KeyDown;
         }
     }
 

@@ -46,8 +46,11 @@ public partial class MainDashboardWindow : Window
     private void MainDashboardWindow_Loaded(object sender, RoutedEventArgs e)
     {
         // Подписка на события коллекции после загрузки
+        // DataContextChanged may already have subscribed, so the handler is removed first and
+        // stays single.
         if (DataContext is MainDashboardViewModel vm)
         {
+            vm.ConsoleLines.CollectionChanged -= ConsoleLines_CollectionChanged;
             vm.ConsoleLines.CollectionChanged += ConsoleLines_CollectionChanged;
         }
     }

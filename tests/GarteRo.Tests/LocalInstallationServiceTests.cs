@@ -143,6 +143,19 @@ namespace GarteRo.Tests
         }
 
         [Fact]
+        public async Task TheChosenBuildIsUsedWhileTheFallbackMirrorIsDown()
+        {
+            using var server = new ZipServer(new Dictionary<string, byte[]> { ["/core.zip"] = Zip("server/mta-server.exe", "core") });
+            var config = PointAt(server, _dir);
+            // Nothing listens on port 1, so the fallback mirror refuses every connection.
+            Environment.SetEnvironmentVariable("GARTERO_CORE_SERVER_URL", "http://127.0.0.1:1/core.zip");
+
+            await new LocalInstallationService().InstallAsync(config, new ProgressLog(), CancellationToken.None);
+
+            Assert.Equal("core", File.ReadAllText(Path.Combine(_dir, "server", "mta-server.exe")));
+        }
+
+        [Fact]
         public async Task AMissingCorePackageFailsTheInstallation()
         {
             using var server = new ZipServer(new Dictionary<string, byte[]>());

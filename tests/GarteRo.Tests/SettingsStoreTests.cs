@@ -5,6 +5,7 @@ using Xunit;
 
 namespace GarteRo.Tests
 {
+    [Collection("AppData")]
     public class SettingsStoreTests
     {
         [Fact]
