@@ -45,21 +45,21 @@ namespace GarteRo.ViewModels
             else
             {
                 // Try the application folder first, then fall back to the user's application data folder
-                string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                string defaultUserDir = Path.Combine(localAppData, "GarteRo");
+                string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string defaultUserDir = Path.Combine(appDataPath, "GarteRo");
                 string? binDir = AppDomain.CurrentDomain.BaseDirectory;
                 // The application folder is checked first. If acl.xml is not found there, the
                 // ApplicationData\GarteRo\Server path is used, whether or not a file exists at
                 // that location.
                 string defaultBinServerPath = EnsureServerFolderPath(Path.Combine(binDir ?? string.Empty));
                 
-                string aclPathUser = Path.Combine(defaultBinServerPath, "mods", "deathmatch", "acl.xml");
-                string aclPathAvalonia = Path.Combine(EnsureServerFolderPath(Path.Combine(defaultUserDir)), "mods", "deathmatch", "acl.xml");
+                string binAclPath = Path.Combine(defaultBinServerPath, "mods", "deathmatch", "acl.xml");
+                string userAclPath = Path.Combine(EnsureServerFolderPath(Path.Combine(defaultUserDir)), "mods", "deathmatch", "acl.xml");
                 
                 // Prioritize: binDir, then user dir
-                if (File.Exists(aclPathUser))
+                if (File.Exists(binAclPath))
                     _installationPath = defaultBinServerPath;
-                else if (File.Exists(aclPathAvalonia))
+                else if (File.Exists(userAclPath))
                     _installationPath = EnsureServerFolderPath(Path.Combine(defaultUserDir));
                 else
                     _installationPath = EnsureServerFolderPath(Path.Combine(defaultUserDir)); // standard location for new users

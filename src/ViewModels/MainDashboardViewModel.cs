@@ -404,16 +404,16 @@ namespace GarteRo.ViewModels
         // Server folder lives under the user's roaming application data
         private string GetServerDirectory()
         {
-            var fallbackBase = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            var appDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
             // When the roaming path contains "Administrator", it is rebuilt from USERPROFILE, with
             // the Default profile used if that variable is unset.
-            if (fallbackBase.Contains("Administrator"))
+            if (appDataPath.Contains("Administrator"))
             {
-                fallbackBase = System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("USERPROFILE") ?? @"C:\Users\Default", "AppData", "Roaming");
+                appDataPath = System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("USERPROFILE") ?? @"C:\Users\Default", "AppData", "Roaming");
             }
             // All server paths resolve under <roaming>\GarteRo\Server. InstallationPath plays no
             // part in this.
-            return System.IO.Path.Combine(fallbackBase, "GarteRo", "Server");
+            return System.IO.Path.Combine(appDataPath, "GarteRo", "Server");
         }
 
         private string GetServerConfigPath()
@@ -888,10 +888,10 @@ namespace GarteRo.ViewModels
                                     TimeSpan endCpuTime = mtaProcess.TotalProcessorTime;
                                     DateTime endTime = DateTime.Now;
 
-                                    double cpuUsageTotal = (endTime - startTime).TotalMilliseconds;
+                                    double totalMsPassed = (endTime - startTime).TotalMilliseconds;
                                     double cpuDiff = (endCpuTime - startCpuTime).TotalMilliseconds;
-                                    double calculatedCpu = cpuUsageTotal > 0
-                                        ? (cpuDiff / cpuUsageTotal) * 100 / Environment.ProcessorCount
+                                    double calculatedCpu = totalMsPassed > 0
+                                        ? (cpuDiff / totalMsPassed) * 100 / Environment.ProcessorCount
                                         : 0;
 
                                     long memoryMb = mtaProcess.PrivateMemorySize64 / (1024 * 1024);
