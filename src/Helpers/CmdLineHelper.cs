@@ -33,8 +33,7 @@ namespace GarteRo.Helpers
                     {
                         try
                         {
-                            object val = obj["CommandLine"];
-                            string cmdLine = val as string;
+                            string cmdLine = obj["CommandLine"] as string;
                             // An empty or null value, as when access is denied, moves on rather
                             // than returning.
                             if (!string.IsNullOrEmpty(cmdLine))

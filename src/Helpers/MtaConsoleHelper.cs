@@ -99,7 +99,7 @@ namespace GarteRo.Helpers
                     // moved past it.
                     for (int row = lastReadRow; row < currentRow; row++)
                     {
-                        var textBuffer = new StringBuilder((int)bufferInfo.dwSize.X);
+                        var textBuffer = new StringBuilder(bufferInfo.dwSize.X);
                         var readCoord = new COORD { X = 0, Y = (short)row };
 
                         if (ReadConsoleOutputCharacter(hOut, textBuffer, (uint)bufferInfo.dwSize.X, readCoord, out _))
@@ -192,11 +192,9 @@ namespace GarteRo.Helpers
 
                 IntPtr hInput = GetStdHandle(STD_INPUT_HANDLE);
 
-                string cmd = command;
-
-                for (int i = 0; i < cmd.Length; i++)
+                for (int i = 0; i < command.Length; i++)
                 {
-                    char ch = cmd[i];
+                    char ch = command[i];
                     // The low byte of VkKeyScan is the key code; shift state in the high byte is
                     // dropped, so UnicodeChar carries the actual character.
                     ushort vk = (ushort)(VkKeyScan(ch) & 0xFF);

@@ -51,18 +51,18 @@ namespace GarteRo.ViewModels
                 // The application folder is checked first. If acl.xml is not found there, the
                 // ApplicationData\GarteRo\Server path is used, whether or not a file exists at
                 // that location.
-                string defaultBinServerPath = EnsureServerFolderPath(Path.Combine(binDir ?? string.Empty));
+                string defaultBinServerPath = EnsureServerFolderPath(binDir ?? string.Empty);
                 
                 string binAclPath = Path.Combine(defaultBinServerPath, "mods", "deathmatch", "acl.xml");
-                string userAclPath = Path.Combine(EnsureServerFolderPath(Path.Combine(defaultUserDir)), "mods", "deathmatch", "acl.xml");
+                string userAclPath = Path.Combine(EnsureServerFolderPath(defaultUserDir), "mods", "deathmatch", "acl.xml");
                 
                 // Prioritize: binDir, then user dir
                 if (File.Exists(binAclPath))
                     _installationPath = defaultBinServerPath;
                 else if (File.Exists(userAclPath))
-                    _installationPath = EnsureServerFolderPath(Path.Combine(defaultUserDir));
+                    _installationPath = EnsureServerFolderPath(defaultUserDir);
                 else
-                    _installationPath = EnsureServerFolderPath(Path.Combine(defaultUserDir)); // standard location for new users
+                    _installationPath = EnsureServerFolderPath(defaultUserDir); // standard location for new users
             }
             AddGroupCommand = new RelayCommand(() =>
             {

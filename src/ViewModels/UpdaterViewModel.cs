@@ -263,8 +263,7 @@ namespace GarteRo.ViewModels
 
                     double pctStart = 20;
                     double pctEnd = 60;
-                    double p = pctStart + ((pctEnd - pctStart) / Math.Max(1, criticalList.Count)) * idx;
-                    ProgressValue = p;
+                    ProgressValue = pctStart + ((pctEnd - pctStart) / Math.Max(1, criticalList.Count)) * idx;
                     await Task.Delay(200).ConfigureAwait(false);
                 }
 

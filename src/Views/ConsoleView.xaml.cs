@@ -22,10 +22,10 @@ public partial class ConsoleView : UserControl
     private void ConsoleView_Loaded(object sender, RoutedEventArgs e)
     {
         // Автоскролл при добавлении новых строк
-        var consoleLines = _consoleLines = (DataContext as MainDashboardViewModel)?.ConsoleLines;
-        if (consoleLines != null)
+        _consoleLines = (DataContext as MainDashboardViewModel)?.ConsoleLines;
+        if (_consoleLines != null)
         {
-            consoleLines.CollectionChanged += ConsoleLines_CollectionChanged;
+            _consoleLines.CollectionChanged += ConsoleLines_CollectionChanged;
         }
 
         // Обработчик Enter в TextBox

@@ -143,8 +143,7 @@ public partial class MainDashboardWindow : Window
         {
             if (DataContext is GarteRo.ViewModels.MainDashboardViewModel mainVm)
             {
-                var fileManagerVm = mainVm.FileManagerViewModel;
-                fileManagerVm.SelectedFileNode = selectedNode;
+                mainVm.FileManagerViewModel.SelectedFileNode = selectedNode;
             }
         }
     }
