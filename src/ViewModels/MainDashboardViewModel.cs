@@ -218,7 +218,6 @@ namespace GarteRo.ViewModels
 
         public string DisplayVersion { get; set; } = string.Empty;
 
-        // ★ เพิ่มตัวแปรสำหรับเรียกใช้ตัวจับเวลา Task Manager ★
         private System.Windows.Threading.DispatcherTimer? _monitorTimer;
         private int _monitorLastPid = 0;
         private TimeSpan _lastCpuTimeSnapshot = TimeSpan.Zero;
@@ -952,7 +951,6 @@ namespace GarteRo.ViewModels
             catch { }
         }
 
-        // ★ เพิ่มเมธอดวงจรการดึงข้อมูลการใช้ RAM และ CPU แบบเรียลไทม์ ★
         private void MonitorTimer_Tick(object? sender, EventArgs e)
         {
             try

@@ -87,7 +87,7 @@ namespace GarteRo.ViewModels
         }
         #endregion
 
-        // SEQUENCE 1 & 2: Check Internet & Fetch Remote Config + Auto-Update Launcher
+        // Check Internet & Fetch Remote Config + Auto-Update Launcher
         public async Task InitializeLauncherAsync()
         {
             StatusText = "Checking for updates...";
@@ -203,7 +203,7 @@ namespace GarteRo.ViewModels
                     }
                 }
 
-                // SEQUENCE 3: Check Local Server Files
+                // Check Local Server Files
                 StatusText = "Checking core server files...";
                 ProgressValue = 20;
 
@@ -269,7 +269,7 @@ namespace GarteRo.ViewModels
 
                 if (needsInstall)
                 {
-                    // SEQUENCE 4: Download and Install missing components from the remote pack
+                    // Download and Install missing components from the remote pack
                     string packUrl = string.IsNullOrWhiteSpace(config?.ServerPackUrl) ? null : config.ServerPackUrl;
                     if (packUrl == null)
                     {
@@ -337,7 +337,7 @@ namespace GarteRo.ViewModels
                     }
                 }
 
-                // SEQUENCE 5: Ready
+                // Ready
                 StatusText = "Finalizing...";
                 ProgressValue = 95;
                 await Task.Delay(500).ConfigureAwait(false);
